@@ -43,7 +43,7 @@ namespace IXMEFEN.DataExtractor
 
             // All definition reads happen inside this session and transaction, which are disposed
             // when the block ends.
-            using (var session = new SqlExecuter().Repository.ConnectServer())   
+            using (var session = new SqlExecuter(repositoryName).Repository.ConnectServer())   
             using (var rt = new BCRepositoryTransaction(session.UnderlyingObject as IAMSession))
             {             
                 // Each type maps to "set.property" entries from its unlocked property sets, sorted
@@ -150,6 +150,8 @@ namespace IXMEFEN.DataExtractor
 
 
                 Log.Info("DataEnv initialized");
+                if (_settings.ShowEnvironment)
+                    Log.Info(JsonConvert.SerializeObject(new { DocTypeProperties, PrjTypeProperties, DocCommonProperties, PrjCommonProperties }, Formatting.Indented));
                
             }
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using BlueCieloECM.InnoCielo.Meridian.Server.BCDocument;
+using static BlueCieloECM.InnoCielo.Meridian.Server.BCDocument;
 using NPOI.HSSF.UserModel;
 using NPOI.OpenXmlFormats.Spreadsheet;
 using NPOI.SS.UserModel;

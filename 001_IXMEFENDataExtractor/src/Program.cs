@@ -37,7 +37,7 @@ namespace IXMEFEN.DataExtractor
             });
             try
             {
-                var environment = new DataEnvironment(settings);
+                var environment = new DataEnvironment(settings.RepositoryName, settings);
                 Log.Info("Start data collection");
                 var collector = new DataCollector(environment, settings, cancelationToken);
                 var allProjects = collector.CollectProjects();

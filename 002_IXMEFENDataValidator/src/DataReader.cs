@@ -118,7 +118,7 @@ namespace IXMEFEN.DataValidator
             }
             finally
             {
-                archive?.Dispose();
+                archive?.Close();
             }
             Console.WriteLine();
         }
