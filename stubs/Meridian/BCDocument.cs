@@ -38,7 +38,7 @@ namespace BlueCieloECM.InnoCielo.Meridian.Server
             _project = project;
             ID = project.ID;
             Path = project.Path;
-            ProjectDefinition = new BCDefinition(repository.Vault).ProjectDefinitions.First(pd => pd.Name == project.Definition);
+            ProjectDefinition = repository.Definition.ProjectDefinitions.First(pd => pd.Name == project.Definition);
         }
 
         public BCProjectDefinition ProjectDefinition { get; }

@@ -25,6 +25,9 @@ namespace BlueCieloECM.InnoCielo.Meridian.Server
 
         public BCEnvironment Environment { get; }
 
+        internal BCDefinition Definition => _definition ??= new BCDefinition(Vault);
+        private BCDefinition _definition;
+
         public BCSession ConnectServer() => new BCSession(new AMSession(Vault));
 
         public BCSearchQuery NewSearchQuery() => new BCSearchQuery();
