@@ -95,13 +95,7 @@ namespace BlueCieloECM.InnoCielo.Meridian.Server
             new BCReadOnlyCollection<BCDocRef>(References(r => r.Destination == _version.VersionID));
 
         private List<BCDocRef> References(Func<VaultReference, bool> predicate) =>
-            _repository.Vault.References.Where(predicate).Select(r => new BCDocRef(this, r)).ToList();
-
-        internal BCDocument VersionById(string versionId)
-        {
-            var (document, index) = _repository.Vault.VersionsById[versionId];
-            return Create(_repository, document, index);
-        }
+            _repository.Vault.References.Where(predicate).Select(r => new BCDocRef(_repository, r)).ToList();
     }
 
     public class BCHybridMainDocument : BCDocument
@@ -158,13 +152,13 @@ namespace BlueCieloECM.InnoCielo.Meridian.Server
 
     public class BCDocRef
     {
-        internal BCDocRef(BCDocument seenFrom, VaultReference reference)
+        internal BCDocRef(BCRepository repository, VaultReference reference)
         {
             ID = reference.ID;
             DisplayName = reference.DisplayName;
             DocRefType = new BCDocRefType(reference.Type);
-            Source = seenFrom.VersionById(reference.Source);
-            Destination = seenFrom.VersionById(reference.Destination);
+            Source = repository.GetVersion(reference.Source);
+            Destination = repository.GetVersion(reference.Destination);
             var underlying = new PersistAMObject();
             underlying.AMObject.EffectivityStartDate = reference.EffectivityStart;
             underlying.AMObject.EffectivityEndDate = reference.EffectivityEnd ?? default;

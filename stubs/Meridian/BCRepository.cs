@@ -54,6 +54,12 @@ namespace BlueCieloECM.InnoCielo.Meridian.Server
             throw new KeyNotFoundException($"No object '{id}' in repository");
         }
 
+        internal BCDocument GetVersion(string versionId)
+        {
+            var (document, index) = Vault.VersionsById[versionId];
+            return BCDocument.Create(this, document, index);
+        }
+
         /// <summary>The values of the "Set.Property" names in their order, null where unset.</summary>
         public object[] LoadPropertyValues(BCFSObject fsObject, IEnumerable<string> propertyNames) =>
             propertyNames.Select(name => fsObject.Properties.TryGetValue(name, out var value) ? value : null).ToArray();

@@ -41,7 +41,6 @@ namespace IXMEFEN.Tests
             foreach (var arg in args) psi.ArgumentList.Add(arg);
             var process = Process.Start(psi);
             process.StandardInput.Close();
-            process.ErrorDataReceived += (s, e) => { };
             process.BeginErrorReadLine();
             return process;
         }
