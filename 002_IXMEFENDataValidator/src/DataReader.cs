@@ -61,7 +61,7 @@ namespace IXMEFEN.DataValidator
                 }
 
                 var total = DocumentSheet.PhysicalNumberOfRows; 
-                for (var rowIdx = 1; rowIdx < DocumentSheet.PhysicalNumberOfRows; rowIdx++)
+                for (var rowIdx = 1; rowIdx <= DocumentSheet.LastRowNum; rowIdx++)
                 {
                     var row = DocumentSheet.GetRow(rowIdx);
                     if (row == null) continue;
@@ -129,7 +129,7 @@ namespace IXMEFEN.DataValidator
         {
             if (!string.IsNullOrEmpty(folder))
             {
-                if (!File.Exists(Path.Combine(folder, file.Trim(_tc)))) return false;
+                if (!File.Exists(Path.Combine(folder, file.Trim(_tc).Replace('\\', Path.DirectorySeparatorChar)))) return false;
             }
             else if (archive != null && archive.FindEntry(file.Trim(_tc).Replace('\\','/'), true) < 0) return false;
             return true;
@@ -145,7 +145,7 @@ namespace IXMEFEN.DataValidator
 
             Console.WriteLine("Validate references");
             var total = ReferenceSheet.PhysicalNumberOfRows;
-            for (var rowIdx = 1; rowIdx < ReferenceSheet.PhysicalNumberOfRows; rowIdx++)
+            for (var rowIdx = 1; rowIdx <= ReferenceSheet.LastRowNum; rowIdx++)
             {
                 var row = ReferenceSheet.GetRow(rowIdx);
                 if (row == null) continue;

@@ -64,15 +64,19 @@ namespace IXMEFEN.Tests
                 ("Documents", new[]
                 {
                     new[] { "Document Number", "Document Name", "Source Path", "Rendition Path", "Title" },
-                    new[] { "DOC-1", "Pump", "a.pdf", "r/b.pdf", "Pump" },
+                    new[] { "DOC-1", "Pump", @".\r\b.pdf", "r/b.pdf", "Pump" },
                     new[] { "", "bad/name", "missing.pdf", "r/b.pdf", "Bad" },
                     new[] { "DOC-3", "Long", "a.pdf", "", new string('x', 256) },
+                    null,
+                    new[] { "", "Last", "a.pdf", "", "Last" },
                 }),
                 ("References", new[]
                 {
                     new[] { "Source Document Number", "Destination Document Number", "Name" },
                     new[] { "DOC-1", "DOC-3", "ok" },
                     new[] { "", "DOC-1", new string('y', 256) },
+                    null,
+                    new[] { "DOC-3", "", "last" },
                 }));
 
             foreach (var archive in new[] { "content", "content.zip" })
@@ -81,8 +85,10 @@ namespace IXMEFEN.Tests
                 Assert.DoesNotContain("document row 2 ", output);
                 Assert.Contains($"Manifest document row 3 has 3 error(s):\n\tEmpty Document Number,\n\tInvalid Document Name 'bad/name',\n\tSource path 'missing.pdf' is missing in '{archive}'.", output);
                 Assert.Contains("Manifest document row 4 has 1 error(s):\n\tProperty 'Title' value exceeds 255 characters.", output);
+                Assert.Contains("Manifest document row 6 has 1 error(s):\n\tEmpty Document Number.", output);
                 Assert.DoesNotContain("reference row 2 ", output);
                 Assert.Contains("Manifest reference row 3 has 2 error(s):\n\tEmpty Source Document Number,\n\tProperty 'Name' value exceeds 255 characters.", output);
+                Assert.Contains("Manifest reference row 5 has 1 error(s):\n\tEmpty Destination Document Number.", output);
                 Assert.Contains("Validation done!", output);
             }
         }

@@ -124,7 +124,7 @@ namespace IXMEFEN.Tests
             return rows;
         }
 
-        /// <summary>An .xlsx or .xls workbook whose sheets hold the rows given, the header first.</summary>
+        /// <summary>An .xlsx or .xls workbook whose sheets hold the rows given, the header first; a null row is left absent.</summary>
         public static void WriteWorkbook(string file, params (string name, string[][] rows)[] sheets)
         {
             var workbook = file.EndsWith(".xls") ? (IWorkbook)new NPOI.HSSF.UserModel.HSSFWorkbook() : new XSSFWorkbook();
@@ -133,6 +133,7 @@ namespace IXMEFEN.Tests
                 var sheet = workbook.CreateSheet(name);
                 for (var r = 0; r < rows.Length; r++)
                 {
+                    if (rows[r] == null) continue;
                     var row = sheet.CreateRow(r);
                     for (var c = 0; c < rows[r].Length; c++)
                         if (rows[r][c] != null) row.CreateCell(c).SetCellValue(rows[r][c]);
