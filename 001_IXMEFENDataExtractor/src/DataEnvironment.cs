@@ -119,7 +119,7 @@ namespace IXMEFEN.DataExtractor
 
                 // Only project definitions with a folder type take part, since the others have
                 // empty lists and would empty the whole intersection. If no definition has a
-                // folder type, the unseeded Aggregate throws.
+                // folder type, the result is empty.
                 PrjCommonProperties = rt.Definition.ProjectDefinitions
                     .Where(x => x.FolderType != null)
                     .Aggregate(new List<List<string>>(), (acc, x) =>
@@ -129,6 +129,7 @@ namespace IXMEFEN.DataExtractor
                         acc.Add(PrjTypeProperties[x.Name]);
                         return acc;
                     })
+                    .DefaultIfEmpty(new List<string>())
                     .Aggregate((props, acc) =>
                     {
                         var accSets = acc.Select(x => x.Split('.')[0]).Distinct();

@@ -787,7 +787,7 @@ namespace IXMEFEN.DataExtractor
             var dateFormat = "o";
 
             // The header has two columns, but revision rows write 6 values and reference rows
-            // write 9. Values are not quoted.
+            // write 9. Only paths are quoted.
             var header = new string[] { "Start Date", "Document/Reference ID" };
             // CreateNew succeeds because any existing file was deleted just above.
             using (var fs = new FileStream(fileName, FileMode.CreateNew, FileAccess.ReadWrite))
@@ -801,7 +801,7 @@ namespace IXMEFEN.DataExtractor
                     if (i.item is DocRevision)
                     {
                         var drev = i.item as DocRevision;
-                        var vals = new string[] { i.date.ToString(dateFormat), drev.DocId.ToString(), drev.VerId.ToString(), drev.VerIndex.ToString(), drev.DocType, drev.Path };
+                        var vals = new string[] { i.date.ToString(dateFormat), drev.DocId.ToString(), drev.VerId.ToString(), drev.VerIndex.ToString(), drev.DocType, QuoteValue(drev.Path) };
                         sw.WriteLine(string.Join(separator, vals));
                     }
                     else if (i.item is DocReference)
@@ -833,7 +833,7 @@ namespace IXMEFEN.DataExtractor
                 sw.WriteLine(string.Join(separator, header));
                 foreach (var i in items)
                 {
-                    var vals = new string[] { i.ProjectId, i.ProjectType, i.Path };
+                    var vals = new string[] { i.ProjectId, i.ProjectType, QuoteValue(i.Path) };
                     sw.WriteLine(string.Join(separator, vals));
                 }
 
@@ -846,19 +846,19 @@ namespace IXMEFEN.DataExtractor
             var separator = ",";
             var dateFormat = "o";
             
-            var headerRev = new string[] { "Document ID", "Version ID", "Version Index", "Version Start", "Version End", "Document Type", "Path" };
+            var headerRev = new string[] { "Document ID", "Version ID", "Version Index", "Version Start", "Document Type", "Path" };
             writer.WriteLine(string.Join(separator, headerRev));
             foreach (var i in revisions)
             {
                 // Dates use the "o" round-trip format, for example 2000-01-02T03:04:05.0000000.
-                var vals = new string[] { i.DocId.ToString(), i.VerId.ToString(), i.VerIndex.ToString(), i.From.ToString(dateFormat), i.DocType, i.Path };
+                var vals = new string[] { i.DocId.ToString(), i.VerId.ToString(), i.VerIndex.ToString(), i.From.ToString(dateFormat), i.DocType, QuoteValue(i.Path) };
                 writer.WriteLine(string.Join(separator, vals));
             }
 
             // A blank line separates the revision block from the reference block.
             writer.WriteLine("");
 
-            var headerRef = new string[] { "Ref ID", "Ref Start", "Ref End", "Source Document ID", "Source Version ID", "Destination Document ID", "Destination Version ID", "Reference Type" };
+            var headerRef = new string[] { "Ref ID", "Ref Start", "Source Document ID", "Source Version ID", "Destination Document ID", "Destination Version ID", "Reference Type" };
             writer.WriteLine(string.Join(separator, headerRef));
             foreach (var i in references)
             {

@@ -53,6 +53,10 @@ namespace IXMEFEN.Tests
             Assert.Equal(new[] { "S1.A", "S1.B" }, environment.DocCommonProperties);
             Assert.Empty(environment.PrjTypeProperties["D2"]);
             Assert.Equal(new[] { "S2.C" }, environment.PrjCommonProperties);
+
+            // No project definition has a folder type.
+            File.WriteAllText(vault + "-bare.json", """{ "PropertySets": [], "DocumentTypes": [ { "Name": "T1", "PropertySets": [] } ], "ProjectDefinitions": [ { "Name": "D2" } ] }""");
+            Assert.Empty(new DataEnvironment(vault + "-bare", new Settings(Array.Empty<string>())).PrjCommonProperties);
         }
     }
 }

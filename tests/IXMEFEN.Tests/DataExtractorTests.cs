@@ -28,7 +28,7 @@ namespace IXMEFEN.Tests
         {
             var dir = Kit.SampleDir();
             Kit.Extract(dir, "-FilePath", "export.csv");
-            Assert.Equal(new[] { "Project ID,Project Type,Project Path", "P-001,Plant,\\Projects\\Plant A", "P-002,Plant,\\Projects\\Plant B", "P-003,Archive,\\Projects\\Old Records" },
+            Assert.Equal(new[] { "Project ID,Project Type,Project Path", "P-001,Plant,\"\\Projects\\Plant A\"", "P-002,Plant,\"\\Projects\\Plant B\"", "P-003,Archive,\"\\Projects\\Old Records\"" },
                 Lines(dir, "export_projects.csv"));
 
             Kit.Extract(dir, "-FilePath", "export.xlsx");
@@ -60,7 +60,7 @@ namespace IXMEFEN.Tests
             Assert.Equal(new[] { "2024-01-01T09:00:00.0000000", "R4", "D4", "D4.1", "1", "D3", "D3.1", "1", "XRef" }, chunks[0].Last());
             var all = chunks.SelectMany(c => c).ToList();
             Assert.Equal(all.Select(r => r[0]).OrderBy(d => d), all.Select(r => r[0]));
-            Assert.Equal(new[] { "2024-01-01T00:00:00.0000000", "D0", "D0.0", "0", "Doc", "\\P\\D0" }, all[0]);
+            Assert.Equal(new[] { "2024-01-01T00:00:00.0000000", "D0", "D0.0", "0", "Doc", "\"\\P\\D0\"" }, all[0]);
             Assert.Contains("\"VerId\": \"D11.1\"", File.ReadAllText(Path.Combine(dir, "export_Revisions.json")));
             Assert.Contains("\"RefId\": \"R11\"", File.ReadAllText(Path.Combine(dir, "export_References.json")));
 
@@ -89,10 +89,10 @@ namespace IXMEFEN.Tests
             Kit.Extract(dir, "-FilePath", "export.csv", "-NoHistory", "true");
             Assert.Equal(new[]
             {
-                "2024-04-01T11:00:00.0000000,D-002,D-002.2,0,Report,\\Projects\\Plant A\\Inspection.docx",
-                "2024-05-20T08:15:00.0000000,D-001,D-001.3,0,Drawing,\\Projects\\Plant A\\Pump layout rev C.dwg",
-                "2024-06-02T12:00:00.0000000,D-003,D-003.2,0,Drawing,\\Projects\\Plant B\\Site plan.dwg",
-                "2024-07-15T09:30:00.0000000,D-004,D-004.2,0,Report,\\Projects\\Old Records\\Survey 2023.pdf",
+                "2024-04-01T11:00:00.0000000,D-002,D-002.2,0,Report,\"\\Projects\\Plant A\\Inspection.docx\"",
+                "2024-05-20T08:15:00.0000000,D-001,D-001.3,0,Drawing,\"\\Projects\\Plant A\\Pump layout rev C.dwg\"",
+                "2024-06-02T12:00:00.0000000,D-003,D-003.2,0,Drawing,\"\\Projects\\Plant B\\Site plan.dwg\"",
+                "2024-07-15T09:30:00.0000000,D-004,D-004.2,0,Report,\"\\Projects\\Old Records\\Survey 2023.pdf\"",
                 "2024-07-15T09:30:00.0000000,R-004,D-004,D-004.2,0,D-003,D-003.2,0,XRef",
             }, Lines(dir, "export_0.csv").Skip(1));
         }
