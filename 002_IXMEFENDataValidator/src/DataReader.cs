@@ -103,7 +103,7 @@ namespace IXMEFEN.DataValidator
                     foreach (var (name, indx) in DocumentColumns.Select((name, indx) => (name, indx)))
                     {
                         var columnValue = GetCellStringValue(row, indx);
-                        if (!string.IsNullOrEmpty(columnValue) && columnValue.Length > 255)
+                        if (name != null && !string.IsNullOrEmpty(columnValue) && columnValue.Length > 255)
                             errors.Add($"Property '{name}' value exceeds 255 characters");
                     }
                     if (errors.Count > 0)
@@ -158,7 +158,7 @@ namespace IXMEFEN.DataValidator
                 foreach (var (name, indx) in ReferenceColumns.Select((name, indx) => (name, indx)))
                 {
                     var columnValue = GetCellStringValue(row, indx);
-                    if (!string.IsNullOrEmpty(columnValue) && columnValue.Length > 255)
+                    if (name != null && !string.IsNullOrEmpty(columnValue) && columnValue.Length > 255)
                         errors.Add($"Property '{name}' value exceeds 255 characters");
                 }
                 if (errors.Count > 0)
@@ -179,7 +179,7 @@ namespace IXMEFEN.DataValidator
             var cell = row.GetCell(columnIndex);
             if (cell == null) return string.Empty;
             object value;
-            switch (cell.CellType)
+            switch (cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType)
             {
                 case CellType.String:
                     value = cell.StringCellValue;
@@ -202,6 +202,9 @@ namespace IXMEFEN.DataValidator
                 case CellType.Boolean:
                     value = cell.BooleanCellValue;
                     break;
+                case CellType.Error:
+                    value = FormulaError.ForInt(cell.ErrorCellValue).String;
+                    break;
                 case CellType.Blank:
                     value = null;
                     break;
@@ -215,7 +218,7 @@ namespace IXMEFEN.DataValidator
         private List<string> GetSheetColumns(ISheet sheet)
         {
             var row = sheet?.GetRow(0);
-            return row == null ? new List<string>() : row.Cells.Select(cell => cell.StringCellValue).Where(value => !string.IsNullOrWhiteSpace(value)).ToList();
+            return row == null ? new List<string>() : Enumerable.Range(0, Math.Max(0, (int)row.LastCellNum)).Select(i => row.GetCell(i)?.StringCellValue).Select(value => string.IsNullOrWhiteSpace(value) ? null : value).ToList();
         }
 
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

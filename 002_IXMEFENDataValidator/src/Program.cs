@@ -94,13 +94,13 @@ namespace IXMEFEN.DataValidator
 
                 if (manifestData.DocumentSheet != null)
                 {
-                    var absentManDocColumns = templateData.DocumentColumns.Where(x => !manifestData.DocumentColumns.Contains(x)).Select(x => x).ToList();
+                    var absentManDocColumns = templateData.DocumentColumns.Where(x => x != null && !manifestData.DocumentColumns.Contains(x)).Select(x => x).ToList();
                     if (absentManDocColumns.Count > 0)
                         Log.Warn($"Manifest '{settings.Manifest}' does not contain template '{settings.Template}' document column(s):\n\t'{string.Join("',\n\t'", absentManDocColumns)}'");
                 }
                 if (manifestData.ReferenceSheet != null)
                 {
-                    var absentManRefColumns = templateData.ReferenceColumns.Where(x => !manifestData.ReferenceColumns.Contains(x)).Select(x => x).ToList();
+                    var absentManRefColumns = templateData.ReferenceColumns.Where(x => x != null && !manifestData.ReferenceColumns.Contains(x)).Select(x => x).ToList();
                     if (absentManRefColumns.Count > 0)
                         Log.Warn($"Manifest '{settings.Manifest}' does not contain template '{settings.Template}' reference column(s):\n\t'{string.Join("',\n\t'", absentManRefColumns)}'");
                 }

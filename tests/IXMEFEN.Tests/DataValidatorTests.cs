@@ -35,7 +35,7 @@ namespace IXMEFEN.Tests
         public void LogsMissingSheetsAndColumnsAndMissingFiles()
         {
             var dir = Kit.NewDir();
-            Kit.WriteWorkbook(Path.Combine(dir, "t.xlsx"), ("Documents", new[] { KeyDocColumns.Take(7).Append("Title").ToArray() }));
+            Kit.WriteWorkbook(Path.Combine(dir, "t.xlsx"), ("Documents", new[] { KeyDocColumns.Take(7).Append("Title").Prepend(null).ToArray() }));
             Kit.WriteWorkbook(Path.Combine(dir, "m.xlsx"), ("Documents", new[] { new[] { "Document Number", "Document Name", "Document Type", "#", "Source Path", "Rendition Path", "Workflow State" } }));
 
             var output = Validate(dir, "-Manifest", "m.xlsx", "-Template", "t.xlsx", "-ProfileType", "Documentation");
@@ -63,17 +63,17 @@ namespace IXMEFEN.Tests
             Kit.WriteWorkbook(Path.Combine(dir, "m.xlsx"),
                 ("Documents", new[]
                 {
-                    new[] { "Document Number", "Document Name", "Source Path", "Rendition Path", "Title" },
-                    new[] { "DOC-1", "Pump", @".\r\b.pdf", "r/b.pdf", "Pump" },
+                    new[] { "Document Number", "Document Name", "Source Path", "Rendition Path", null, "Title" },
+                    new[] { "DOC-1", "Pump", @".\r\b.pdf", "r/b.pdf", "", "=1+1" },
                     new[] { "", "bad/name", "missing.pdf", "r/b.pdf", "Bad" },
-                    new[] { "DOC-3", "Long", "a.pdf", "", new string('x', 256) },
+                    new[] { "DOC-3", "Long", "a.pdf", "", "note", new string('x', 256) },
                     null,
                     new[] { "", "Last", "a.pdf", "", "Last" },
                 }),
                 ("References", new[]
                 {
                     new[] { "Source Document Number", "Destination Document Number", "Name" },
-                    new[] { "DOC-1", "DOC-3", "ok" },
+                    new[] { "DOC-1", "DOC-3", "=1/0" },
                     new[] { "", "DOC-1", new string('y', 256) },
                     null,
                     new[] { "DOC-3", "", "last" },

@@ -124,7 +124,7 @@ namespace IXMEFEN.Tests
             return rows;
         }
 
-        /// <summary>An .xlsx or .xls workbook whose sheets hold the rows given, the header first; a null row is left absent.</summary>
+        /// <summary>An .xlsx or .xls workbook whose sheets hold the rows given, the header first; a null row or cell is left absent, a cell starting with = holds that formula.</summary>
         public static void WriteWorkbook(string file, params (string name, string[][] rows)[] sheets)
         {
             var workbook = file.EndsWith(".xls") ? (IWorkbook)new NPOI.HSSF.UserModel.HSSFWorkbook() : new XSSFWorkbook();
@@ -136,9 +136,11 @@ namespace IXMEFEN.Tests
                     if (rows[r] == null) continue;
                     var row = sheet.CreateRow(r);
                     for (var c = 0; c < rows[r].Length; c++)
-                        if (rows[r][c] != null) row.CreateCell(c).SetCellValue(rows[r][c]);
+                        if (rows[r][c]?.StartsWith('=') == true) row.CreateCell(c).SetCellFormula(rows[r][c][1..]);
+                        else if (rows[r][c] != null) row.CreateCell(c).SetCellValue(rows[r][c]);
                 }
             }
+            workbook.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
             using var stream = File.Create(file);
             workbook.Write(stream);
         }
