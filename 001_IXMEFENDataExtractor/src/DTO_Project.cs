@@ -21,10 +21,10 @@ namespace IXMEFEN.DataExtractor
         /// </summary>
         public object[] CommonValues { get; set; }
         /// <summary>
-        /// Each entry pairs a file type with that stream's content as a base64 string, so binary
-        /// files travel as text; more than one entry may share a file type.
+        /// Each entry pairs a stream kind with that stream's path, empty where the stream can't be
+        /// resolved.
         /// </summary>
-        public List<(string fileType, string base64)> Streams { get; set; }
+        public List<(string streamKind, string path)> Streams { get; set; }
 
         public object[] CustomValues { get; set; }
 

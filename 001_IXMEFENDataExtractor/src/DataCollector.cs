@@ -37,9 +37,9 @@ namespace IXMEFEN.DataExtractor
                     // definition.
                     if (rep.Environment.PropertySets["AMFolderPropertySet"].PropertyDefs.TryGetValue("__WORKFLOW_PROJECT", out BCPropertyDef propDef))
                     {
-                        var f1 = fq.NewPropertyFilter();
-                        f1.Property = propDef;
-                        f1.Operator = OperatorKind.EqualCaseInsensitive;
+                        var filter = fq.NewPropertyFilter();
+                        filter.Property = propDef;
+                        filter.Operator = OperatorKind.EqualCaseInsensitive;
                         using (var foldersCollection = rep.ExecuteFolderQuery(fq))
                         {
                             // Column 0 of each returned row is taken as the project ID.
@@ -72,11 +72,11 @@ namespace IXMEFEN.DataExtractor
             {
                 using (var rep = new BCRepository(_environment.RepositoryName))
                 using (var sq = rep.NewSearchQuery())
-                using (var foldersCollection = rep.ExecuteQuery(sq))
+                using (var documentsCollection = rep.ExecuteQuery(sq))
                 {
                     // The query has no filters set; column 0 of each row is taken as the document
                     // ID.
-                    return (foldersCollection.GetMultipleRowColumns(0, -1) as object[]).Select(x => (x as object[])[0].ToString()).ToList();
+                    return (documentsCollection.GetMultipleRowColumns(0, -1) as object[]).Select(x => (x as object[])[0].ToString()).ToList();
                 }
             }
 
@@ -93,12 +93,11 @@ namespace IXMEFEN.DataExtractor
                         var doc = rep.GetFSObject(id) as BCDocument;
                         // With NoHistory only the current document is taken, at index 0. Otherwise
                         // every version is taken, and its position in Versions becomes VerIndex.
-                        IEnumerable<BCDocument> revisions = noHistory ? new BCDocument[] { doc } : (IEnumerable<BCDocument>)doc.Versionable.Versions;
+                        IEnumerable<BCDocument> revisions = noHistory ? new BCDocument[] { doc } : doc.Versionable.Versions;
                         foreach (var (v, index) in revisions.Select((x, i) => (x, i)))
                         {
                             var versionable = v.Versionable;
-                            var verId = versionable.VersionID;
-                            DocRevision revision = new DocRevision { DocId = id, VerId = verId, VerIndex = index, From = versionable.EffectivityStart, DocType = v.DocumentTypeName, Path = v.Path };
+                            DocRevision revision = new DocRevision { DocId = id, VerId = versionable.VersionID, VerIndex = index, From = versionable.EffectivityStart, DocType = v.DocumentTypeName, Path = v.Path };
                             expVers.Add(revision);
                             AddOutgoingRefs(expRefs, revision, v.OutgoingDocRefs());
                             AddIncomingRefs(expRefs, revision, v.IncomingDocRefs());
@@ -359,11 +358,11 @@ namespace IXMEFEN.DataExtractor
                             // Every item must hold a DocRevision; any other object gives null here
                             // and the next line throws.
                             var revision = x.Item2 as DocRevision;
-                            var de2preved = rep.GetFSObject(revision.DocId) as BCDocument;
+                            var document = rep.GetFSObject(revision.DocId) as BCDocument;
                             // VerIndex is the position in Versions recorded during collection. It
                             // indexes the same list here, so the version order must not change
                             // between the two runs. With NoHistory the document itself is used.
-                            var docVer = noHistory ? de2preved : de2preved.Versionable.Versions[revision.VerIndex];
+                            var docVer = noHistory ? document : document.Versionable.Versions[revision.VerIndex];
                             return (x.Item1, revision, GetRevisionData(rep, docVer, revision.DocType));
                         })
                         .ToList();
@@ -380,7 +379,7 @@ namespace IXMEFEN.DataExtractor
             // Parallel only when TaskNumber > 1 and there is more than one chunk. For example, 250
             // items with TaskSize 100 give 3 chunks. With TaskNumber 2 these run as bunches of 2
             // and 1, and each bunch finishes before the next starts.
-            if (_settings.TaskNumber > 1 && (float)countTotal / (float)_settings.TaskSize > 1.0f)
+            if (_settings.TaskNumber > 1 && (float)countTotal / _settings.TaskSize > 1.0f)
             {
                 foreach (var bunch in items.Split(_settings.TaskSize).Split(_settings.TaskNumber))
                 {
@@ -401,10 +400,10 @@ namespace IXMEFEN.DataExtractor
 
         DocRevisionData GetRevisionData(BCRepository rep, BCDocument docVer, string docType)
         {
-            var py = new DocRevisionData();
-            py.ProjectId = docVer.ProjectScopeID;
-            py.CommonValues = rep.LoadPropertyValues(docVer, _environment.DocCommonProperties);
-            py.Streams = _environment.StreamKinds.Select(x =>
+            var revisionData = new DocRevisionData();
+            revisionData.ProjectId = docVer.ProjectScopeID;
+            revisionData.CommonValues = rep.LoadPropertyValues(docVer, _environment.DocCommonProperties);
+            revisionData.Streams = _environment.StreamKinds.Select(x =>
              {
                  string path = string.Empty;
                  // A stream that cannot be resolved is recorded with an empty path, so every
@@ -422,16 +421,16 @@ namespace IXMEFEN.DataExtractor
             // one.
             if (_environment.DocTypeProperties.TryGetValue(docType, out List<string> lst) && lst.Count > 0)
             {
-                py.CustomValues = rep.LoadPropertyValues(docVer, lst);
+                revisionData.CustomValues = rep.LoadPropertyValues(docVer, lst);
             }
             if (docVer is BCHybridMainDocument mainDoc)
             {
-                py.HybridParts = mainDoc.HybridParts().Select(x =>
+                revisionData.HybridParts = mainDoc.HybridParts().Select(x =>
                 {
                     return new DocHybridPartData { Name = x.DisplayName, Content = x.GetStreamPath(BCDocument.StreamKind.skContent) };
                 }).ToList();
             }
-            return py;
+            return revisionData;
         }
 
         List<DocProject> ChunkRun(IEnumerable<string> chunkIDs)
@@ -444,15 +443,15 @@ namespace IXMEFEN.DataExtractor
                 {
                     _cancelationToken.ThrowIfCancellationRequested();
                     var prj = rep.GetFSObject(prjId) as BCProject;
-                    var py = new DocProject { ProjectId = prjId, ProjectType = prj.ProjectDefinition.Name, Path = prj.Path };
-                    py.CommonValues = rep.LoadPropertyValues(prj, _environment.PrjCommonProperties);
+                    var project = new DocProject { ProjectId = prjId, ProjectType = prj.ProjectDefinition.Name, Path = prj.Path };
+                    project.CommonValues = rep.LoadPropertyValues(prj, _environment.PrjCommonProperties);
                     // CustomValues stays unset when the project type has no property list or an
                     // empty one.
-                    if (_environment.PrjTypeProperties.TryGetValue(py.ProjectType, out List<string> lst) && lst.Count > 0)
+                    if (_environment.PrjTypeProperties.TryGetValue(project.ProjectType, out List<string> lst) && lst.Count > 0)
                     {
-                        py.CustomValues = rep.LoadPropertyValues(prj, lst);
+                        project.CustomValues = rep.LoadPropertyValues(prj, lst);
                     }
-                    return py;
+                    return project;
                 }).ToList();
             }
         }

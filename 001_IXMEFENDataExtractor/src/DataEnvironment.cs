@@ -85,9 +85,8 @@ namespace IXMEFEN.DataExtractor
                                   });
 
                 // Fold to the properties every document type shares. Aggregate without a seed
-                // throws when the repository has no document types. Inside the lambda "props" is
-                // the running result and "acc" is the next type's list. An entry survives only if
-                // the next type has the same set and property name. For example, {Doc.Title,
+                // throws when the repository has no document types. An entry survives only if the
+                // next type has the same set and property name. For example, {Doc.Title,
                 // Doc.Number} and {Doc.Title} leave {Doc.Title}.
                 DocCommonProperties = rt.Definition.DocumentTypes
                     .Aggregate(new List<List<string>>(), (acc, x) =>
@@ -97,20 +96,19 @@ namespace IXMEFEN.DataExtractor
                         acc.Add(DocTypeProperties[x.Name]);
                         return acc;
                     })
-                    .Aggregate((props, acc) =>
+                    .Aggregate((common, next) =>
                     {
-                        var accSets = acc.Select(x => x.Split('.')[0]).Distinct();
-                        return props.Where(x => accSets.Contains(x.Split('.')[0]))
+                        var nextSets = next.Select(x => x.Split('.')[0]).Distinct();
+                        return common.Where(x => nextSets.Contains(x.Split('.')[0]))
                                 .Aggregate(new List<string>(), (newAcc, x) =>
                                 {
                                     var setName = x.Split('.')[0];
-                                    var setProps = acc.Where(y => y.StartsWith(setName + "."))                                                      
+                                    var setProps = next.Where(y => y.StartsWith(setName + "."))                                                      
                                                       .Select(y => y.Split('.')[1])
                                                       .Distinct();
-                                    var currentSet = x.Split('.')[0];
                                     newAcc.AddRange(x.Split('.')[1].Split("|".ToCharArray())
                                                       .Where(prp => setProps.Contains(prp))
-                                                      .Select(prp => currentSet + "." + prp));
+                                                      .Select(prp => setName + "." + prp));
                                     return newAcc;
                                 });
                                       
@@ -130,20 +128,19 @@ namespace IXMEFEN.DataExtractor
                         return acc;
                     })
                     .DefaultIfEmpty(new List<string>())
-                    .Aggregate((props, acc) =>
+                    .Aggregate((common, next) =>
                     {
-                        var accSets = acc.Select(x => x.Split('.')[0]).Distinct();
-                        return props.Where(x => accSets.Contains(x.Split('.')[0]))
+                        var nextSets = next.Select(x => x.Split('.')[0]).Distinct();
+                        return common.Where(x => nextSets.Contains(x.Split('.')[0]))
                                 .Aggregate(new List<string>(), (newAcc, x) =>
                                 {
                                     var setName = x.Split('.')[0];
-                                    var setProps = acc.Where(y => y.StartsWith(setName + "."))
+                                    var setProps = next.Where(y => y.StartsWith(setName + "."))
                                                       .Select(y => y.Split('.')[1])
                                                       .Distinct();
-                                    var currentSet = x.Split('.')[0];
                                     newAcc.AddRange(x.Split('.')[1].Split("|".ToCharArray())
                                                       .Where(prp => setProps.Contains(prp))
-                                                      .Select(prp => currentSet + "." + prp));
+                                                      .Select(prp => setName + "." + prp));
                                     return newAcc;
                                 });
 

@@ -85,7 +85,7 @@ namespace IXMEFEN.DataExtractor
                 // The extension chooses the format: .xls gives the HSSF binary format and anything
                 // else gives OOXML. Names with any other extension were already forced to .xlsx
                 // above.
-                _workbook = (fext == ".xls") ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
+                _workbook = (fext == ".xls") ? new HSSFWorkbook() : new XSSFWorkbook();
                 _wbs = new WorkBookStyle(_workbook, _settings.DateTimeFormat);
 
                 // Список типов документов, полученных из карточек, для которых есть свойства
@@ -166,7 +166,7 @@ namespace IXMEFEN.DataExtractor
 
             try
             {
-                _workbook = (fext == ".xls") ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
+                _workbook = (fext == ".xls") ? new HSSFWorkbook() : new XSSFWorkbook();
                 _wbs = new WorkBookStyle(_workbook, _settings.DateTimeFormat);
 
                 // Список типов проектов, для которых есть свойства
@@ -375,9 +375,9 @@ namespace IXMEFEN.DataExtractor
                     foreach (var (rst, rsi) in revitem.data.Streams.Select((x, i) => (x, i)))
                     {
                         // The position of each stream in Streams picks the column, so Streams must
-                        // be in the same order as StreamKinds. Only Item2 of each entry is
+                        // be in the same order as StreamKinds. Only the path of each entry is
                         // written.
-                        SetCellValue(dataRow.CreateCell(colStreams[rsi], CellType.Blank), rst.Item2);
+                        SetCellValue(dataRow.CreateCell(colStreams[rsi], CellType.Blank), rst.path);
                     }
                 }
 
@@ -418,7 +418,7 @@ namespace IXMEFEN.DataExtractor
                 var item = revitem.item;
 
                 // Части, если заказано
-                foreach (var rst in revitem.data.HybridParts)
+                foreach (var part in revitem.data.HybridParts)
                 {
                     // Создаем строку в таблице
                     var pdataRow = worksheet.CreateRow(worksheet.LastRowNum + 1);
@@ -426,8 +426,8 @@ namespace IXMEFEN.DataExtractor
                     SetCellValue(pdataRow.CreateCell(colDocId, CellType.Blank), item.DocId);
                     SetCellValue(pdataRow.CreateCell(colVerId, CellType.Blank), item.VerId);
                     SetCellValue(pdataRow.CreateCell(colVerIndex, CellType.Blank), item.VerIndex);
-                    SetCellValue(pdataRow.CreateCell(colName, CellType.Blank), rst.Name);
-                    SetCellValue(pdataRow.CreateCell(colContent, CellType.Blank), rst.Content);
+                    SetCellValue(pdataRow.CreateCell(colName, CellType.Blank), part.Name);
+                    SetCellValue(pdataRow.CreateCell(colContent, CellType.Blank), part.Content);
                 }
 
 
@@ -480,11 +480,11 @@ namespace IXMEFEN.DataExtractor
                 SetCellValue(dataRow.CreateCell(colVerIndex, CellType.Blank), item.VerIndex);
 
                 // Значения свойств карточки, только для данного типа
-                foreach (var (typListValue, typeListIndex) in revitem.data.CustomValues?.Select((x, i) => (x, i)) ?? Enumerable.Empty<(object, int)>())
+                foreach (var (typeListValue, typeListIndex) in revitem.data.CustomValues?.Select((x, i) => (x, i)) ?? Enumerable.Empty<(object, int)>())
                 {
                     // CustomValues is positional against DocTypeProperties for this type. A null
                     // list leaves the row with only the three id columns.
-                    SetCellValue(dataRow.CreateCell(colValues[typeListIndex], CellType.Blank), typListValue);
+                    SetCellValue(dataRow.CreateCell(colValues[typeListIndex], CellType.Blank), typeListValue);
                 }
 
                 // Контроль прогресса
@@ -528,15 +528,15 @@ namespace IXMEFEN.DataExtractor
                 SetCellValue(dataRow.CreateCell(GetColumnIndex(headerRow, "DateTimeStamp"), CellType.Blank), refitem.date);
 
                 // Each item is expected to be a DocReference. Any other type gives null here.
-                var derfitem = refitem.item as DocReference;
-                SetCellValue(dataRow.CreateCell(colSrcDocId, CellType.Blank), derfitem.SrcDocId);
-                SetCellValue(dataRow.CreateCell(colSrcVerId, CellType.Blank), derfitem.SrcVerId);
-                SetCellValue(dataRow.CreateCell(colSrcVerIndex, CellType.Blank), derfitem.SrcVerIndex);
-                SetCellValue(dataRow.CreateCell(colDstDocId, CellType.Blank), derfitem.DstDocId);
-                SetCellValue(dataRow.CreateCell(colDstVerId, CellType.Blank), derfitem.DstVerId);
-                SetCellValue(dataRow.CreateCell(colDstVerIndex, CellType.Blank), derfitem.DstVerIndex);
-                SetCellValue(dataRow.CreateCell(colRefType, CellType.Blank), derfitem.RefType);
-                SetCellValue(dataRow.CreateCell(colRefName, CellType.Blank), derfitem.RefName);
+                var reference = refitem.item as DocReference;
+                SetCellValue(dataRow.CreateCell(colSrcDocId, CellType.Blank), reference.SrcDocId);
+                SetCellValue(dataRow.CreateCell(colSrcVerId, CellType.Blank), reference.SrcVerId);
+                SetCellValue(dataRow.CreateCell(colSrcVerIndex, CellType.Blank), reference.SrcVerIndex);
+                SetCellValue(dataRow.CreateCell(colDstDocId, CellType.Blank), reference.DstDocId);
+                SetCellValue(dataRow.CreateCell(colDstVerId, CellType.Blank), reference.DstVerId);
+                SetCellValue(dataRow.CreateCell(colDstVerIndex, CellType.Blank), reference.DstVerIndex);
+                SetCellValue(dataRow.CreateCell(colRefType, CellType.Blank), reference.RefType);
+                SetCellValue(dataRow.CreateCell(colRefName, CellType.Blank), reference.RefName);
 
                 // Контроль прогресса
                 if (index % 100 == 0)
@@ -624,11 +624,11 @@ namespace IXMEFEN.DataExtractor
                 SetCellValue(dataRow.CreateCell(colPrjId, CellType.Blank), project.ProjectId);
 
                 // Значения свойств карточки, только для данного типа
-                foreach (var (typListValue, typeListIndex) in project.CustomValues?.Select((x, i) => (x, i)) ?? Enumerable.Empty<(object, int)>())
+                foreach (var (typeListValue, typeListIndex) in project.CustomValues?.Select((x, i) => (x, i)) ?? Enumerable.Empty<(object, int)>())
                 {
                     // CustomValues is matched by position to PrjTypeProperties for this type. A
                     // null list leaves only ProjectId filled.
-                    SetCellValue(dataRow.CreateCell(colValues[typeListIndex], CellType.Blank), typListValue);
+                    SetCellValue(dataRow.CreateCell(colValues[typeListIndex], CellType.Blank), typeListValue);
                 }
 
                 // Контроль прогресса

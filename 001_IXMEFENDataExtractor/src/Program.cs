@@ -73,7 +73,7 @@ namespace IXMEFEN.DataExtractor
                 int revCnt = 0;
                 int revMAX = settings.RevisionsPerFile;
                 int skipCount = 0;
-                var ar2 = allRecords.Skip(skipCount);
+                var remainingRecords = allRecords.Skip(skipCount);
                 while (true)
                 {
                     cancelationToken.ThrowIfCancellationRequested();
@@ -81,7 +81,7 @@ namespace IXMEFEN.DataExtractor
                     revMAX = settings.RevisionsPerFile;
                     // The counters are reset before each chunk because TakeWhile runs its
                     // predicate lazily, once per record, during ToList.
-                    var chunkRecords = ar2.TakeWhile(x =>
+                    var chunkRecords = remainingRecords.TakeWhile(x =>
                     {
                         // The revision that would exceed the limit ends the chunk and is left for
                         // the next one, so a chunk holds at most RevisionsPerFile revisions plus
@@ -125,7 +125,7 @@ namespace IXMEFEN.DataExtractor
 
                     // Skip is stacked on the same lazy sequence, so each pass re-walks every
                     // earlier record from the start of allRecords.
-                    ar2 = ar2.Skip(skipCount);
+                    remainingRecords = remainingRecords.Skip(skipCount);
                     chunkIndex++;
                 }
                 Log.Info("Total files: " + chunkIndex);
