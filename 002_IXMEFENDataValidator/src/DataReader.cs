@@ -27,7 +27,7 @@ namespace IXMEFEN.DataValidator
 
             using (var inputStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                _workbook = ext == ".XLS" ? (IWorkbook)new HSSFWorkbook(inputStream) : new XSSFWorkbook(inputStream);
+                _workbook = ext == ".XLS" ? new HSSFWorkbook(inputStream) : new XSSFWorkbook(inputStream);
             }
 
             DocumentSheet = _workbook.GetSheet(docShtName);
@@ -36,7 +36,7 @@ namespace IXMEFEN.DataValidator
             ReferenceColumns = GetSheetColumns(ReferenceSheet);
         }
 
-        public void ValidateDocumentSheet(string fileName, CancellationToken cancelationToken)
+        public void ValidateDocumentSheet(string archivePath, CancellationToken cancelationToken)
         {
             if (DocumentSheet == null) return;
 
@@ -52,12 +52,12 @@ namespace IXMEFEN.DataValidator
             string folder = string.Empty;
             try
             {
-                if (!string.IsNullOrWhiteSpace(fileName))
+                if (!string.IsNullOrWhiteSpace(archivePath))
                 {
-                    if (Directory.Exists(fileName)) folder = fileName;
-                    else if (File.Exists(fileName) && Path.GetExtension(fileName).ToUpperInvariant() == ".ZIP")
-                        archive = new ZipFile(fileName);
-                    else throw new ArgumentException($"Source archive path '{fileName}' not found or invalid");
+                    if (Directory.Exists(archivePath)) folder = archivePath;
+                    else if (File.Exists(archivePath) && Path.GetExtension(archivePath).ToUpperInvariant() == ".ZIP")
+                        archive = new ZipFile(archivePath);
+                    else throw new ArgumentException($"Source archive path '{archivePath}' not found or invalid");
                 }
 
                 var total = DocumentSheet.PhysicalNumberOfRows; 
@@ -84,7 +84,7 @@ namespace IXMEFEN.DataValidator
                             if (srcPath.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
                                 errors.Add($"Invalid Source path {srcPath}'.");
                             else if (!FindFileInFolderOrArchive(srcPath, folder, archive))
-                                errors.Add($"Source path '{srcPath}' is missing in '{fileName}'");
+                                errors.Add($"Source path '{srcPath}' is missing in '{archivePath}'");
                         }
                     }
 
@@ -96,7 +96,7 @@ namespace IXMEFEN.DataValidator
                             if (renPath.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
                                 errors.Add($"Invalid Rendition path {renPath}'");
                             else if (!FindFileInFolderOrArchive(renPath, folder, archive))
-                                errors.Add($"Rendition path '{renPath}' is missing in '{fileName}'");
+                                errors.Add($"Rendition path '{renPath}' is missing in '{archivePath}'");
                         }
                     }
 
@@ -123,15 +123,15 @@ namespace IXMEFEN.DataValidator
             Console.WriteLine();
         }
 
-        private static char[] _tc = new[] { ' ', '\t', '.', '\\' };
+        private static char[] _trimChars = new[] { ' ', '\t', '.', '\\' };
 
         private static bool FindFileInFolderOrArchive(string file, string folder, ZipFile archive)
         {
             if (!string.IsNullOrEmpty(folder))
             {
-                if (!File.Exists(Path.Combine(folder, file.Trim(_tc).Replace('\\', Path.DirectorySeparatorChar)))) return false;
+                if (!File.Exists(Path.Combine(folder, file.Trim(_trimChars).Replace('\\', Path.DirectorySeparatorChar)))) return false;
             }
-            else if (archive != null && archive.FindEntry(file.Trim(_tc).Replace('\\','/'), true) < 0) return false;
+            else if (archive != null && archive.FindEntry(file.Trim(_trimChars).Replace('\\','/'), true) < 0) return false;
             return true;
         }
 

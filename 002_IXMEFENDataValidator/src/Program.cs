@@ -68,39 +68,39 @@ namespace IXMEFEN.DataValidator
 
                 if (templateData.DocumentSheet != null)
                 {
-                    var absentDocColumns = docColumns.Where(x=>!templateData.DocumentColumns.Contains(x)).Select(x => x).ToList();
+                    var absentDocColumns = docColumns.Where(x=>!templateData.DocumentColumns.Contains(x)).ToList();
                     if (absentDocColumns.Count > 0)
                         Log.Warn($"Template '{settings.Template}' does not contain key document column(s):\n\t'{string.Join("',\n\t'", absentDocColumns)}'");
                 }
                 if (templateData.ReferenceSheet != null)
                 {
-                    var absentRefColumns = refColumns.Where(x => !templateData.ReferenceColumns.Contains(x)).Select(x => x).ToList();
+                    var absentRefColumns = refColumns.Where(x => !templateData.ReferenceColumns.Contains(x)).ToList();
                     if (absentRefColumns.Count > 0)
                         Log.Warn($"Template '{settings.Template}' does not contain key reference column(s):\n\t'{string.Join("',\n\t'", absentRefColumns)}'");
                 }
                 
                 if (manifestData.DocumentSheet != null)
                 {
-                    var absentDocColumns = docColumns.Where(x => !manifestData.DocumentColumns.Contains(x)).Select(x => x).ToList();
+                    var absentDocColumns = docColumns.Where(x => !manifestData.DocumentColumns.Contains(x)).ToList();
                     if (absentDocColumns.Count > 0)
                         Log.Warn($"Manifest '{settings.Manifest}' does not contain key document column(s):\n\t'{string.Join("',\n\t'", absentDocColumns)}'");
                 }
                 if (manifestData.ReferenceSheet != null)
                 {
-                    var absentRefColumns = refColumns.Where(x => !manifestData.ReferenceColumns.Contains(x)).Select(x => x).ToList();
+                    var absentRefColumns = refColumns.Where(x => !manifestData.ReferenceColumns.Contains(x)).ToList();
                     if (absentRefColumns.Count > 0)
                         Log.Warn($"Manifest '{settings.Manifest}' does not contain key reference column(s):\n\t'{string.Join("',\n\t'", absentRefColumns)}'");
                 }
 
                 if (manifestData.DocumentSheet != null)
                 {
-                    var absentManDocColumns = templateData.DocumentColumns.Where(x => x != null && !manifestData.DocumentColumns.Contains(x)).Select(x => x).ToList();
+                    var absentManDocColumns = templateData.DocumentColumns.Where(x => x != null && !manifestData.DocumentColumns.Contains(x)).ToList();
                     if (absentManDocColumns.Count > 0)
                         Log.Warn($"Manifest '{settings.Manifest}' does not contain template '{settings.Template}' document column(s):\n\t'{string.Join("',\n\t'", absentManDocColumns)}'");
                 }
                 if (manifestData.ReferenceSheet != null)
                 {
-                    var absentManRefColumns = templateData.ReferenceColumns.Where(x => x != null && !manifestData.ReferenceColumns.Contains(x)).Select(x => x).ToList();
+                    var absentManRefColumns = templateData.ReferenceColumns.Where(x => x != null && !manifestData.ReferenceColumns.Contains(x)).ToList();
                     if (absentManRefColumns.Count > 0)
                         Log.Warn($"Manifest '{settings.Manifest}' does not contain template '{settings.Template}' reference column(s):\n\t'{string.Join("',\n\t'", absentManRefColumns)}'");
                 }

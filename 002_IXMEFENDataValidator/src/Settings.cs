@@ -33,7 +33,7 @@ namespace IXMEFEN.DataValidator
 
         private string GetString(string key, string defaultValue)
         {
-            return _settings.TryGetValue(key.ToLowerInvariant(), out string set) ? set : defaultValue;
+            return _settings.TryGetValue(key.ToLowerInvariant(), out string value) ? value : defaultValue;
         }
     }
 }
